@@ -176,7 +176,7 @@ namespace Rennetia
 
             Uri ComponentsUri;
 
-            if (Uri.TryCreate(RennetiaUtilities.PluginDepotUrl, "components.xml", out ComponentsUri))
+            if (Uri.TryCreate(DepotPath, "components.xml", out ComponentsUri))
             {
                 try
                 {
@@ -251,7 +251,7 @@ namespace Rennetia
                         Uri RelManifestUri = null;
                         string RelManifestPath = Path.Combine(Comp.Name, Comp.Name + ".manifest.xml");
 
-                        if (Uri.TryCreate(RennetiaUtilities.PluginDepotUrl, RelManifestPath, out RelManifestUri))
+                        if (Uri.TryCreate(DepotPath, RelManifestPath, out RelManifestUri))
                         {
                             Comp.RemoteManifestPath = RelManifestUri;
                         }
@@ -281,7 +281,7 @@ namespace Rennetia
                         if ((Comp.LocalManifest == null) || (Comp.LocalManifest.Name == Info.Name))
                         {
                             Comp.RemoteManifest = Info;
-                            Comp.RemoteFolder = new Uri(RennetiaUtilities.PluginDepotUrl, Comp.Name + "/");
+                            Comp.RemoteFolder = new Uri(DepotPath, Comp.Name + "/");
                         }
                     }
                 }
