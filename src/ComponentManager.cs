@@ -70,7 +70,7 @@ namespace Rennetia
                 return false;
             }
 
-            if (!DepotComponentPath.IsAbsoluteUri || (DepotComponentPath.Scheme != Uri.UriSchemeHttp))
+            if (!DepotComponentPath.IsAbsoluteUri || (DepotComponentPath.Scheme != Uri.UriSchemeHttp && DepotComponentPath.Scheme != Uri.UriSchemeHttps))
             {
                 return false;
             }
@@ -101,6 +101,11 @@ namespace Rennetia
                 return false;
             }
 
+            foreach (Component Comp in Components)
+            {
+                Comp.RemoteManifest = null;
+            }
+
             if (!ScanRemote())
             {
                 return false;
@@ -110,7 +115,7 @@ namespace Rennetia
 
             foreach (Component Comp in Components)
             {
-                if (Comp.LocalManifest != null)
+                if (Comp.LocalManifest != null && Comp.RemoteManifest != null)
                 {
                     if (!Comp.Update(Update))
                     {
@@ -164,7 +169,7 @@ namespace Rennetia
         #region Scan
         bool GetRemoteComponents()
         {
-            if (RemoteComponents != null)
+            if (RemoteComponents != null && RemoteComponents.Count > 0)
             {
                 return true;
             }

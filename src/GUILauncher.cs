@@ -35,11 +35,12 @@ namespace Rennetia
 
 			// Grab our Settings element; create one if it doesn't exist
 			XmlElement SettingsElement	= (XmlElement)SettingsDoc.SelectSingleNode( "Settings" );
-			// Covers both a missing file and a file with a different root, so Settings always
-			// exists afterwards.
+			// Covers both a missing file and a file with a different root, which is dropped, so
+			// Settings always exists afterwards.
 			if ( SettingsElement == null )
 			{
 				SettingsElement			= SettingsDoc.CreateElement( "Settings" );
+				SettingsDoc.RemoveAll();
 				SettingsDoc.AppendChild( SettingsElement );
 			}
 

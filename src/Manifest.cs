@@ -38,6 +38,12 @@ namespace Rennetia
 
             Path = Element.Attributes["Path"].Value;
 
+            //A file must stay inside its component's folder.
+            if (System.IO.Path.IsPathRooted(Path) || Array.IndexOf(Path.Split('/', '\\'), "..") >= 0)
+            {
+                return false;
+            }
+
             if (!Element.HasAttribute("Version"))
             {
                 return false;

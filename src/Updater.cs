@@ -38,6 +38,7 @@ namespace Rennetia
         public event OnCompleteOperationDelegate OnCompleteOperation;
 
         EventWaitHandle m_DownloadCompleteEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+        Exception m_DownloadError;
 
         Thread m_OpThread;
 
@@ -232,9 +233,15 @@ namespace Rennetia
                             DownloadClient.DownloadFileAsync(Info.RemotePath, Info.LocalPath);
 
                             m_DownloadCompleteEvent.WaitOne();
+
+                            if (m_DownloadError != null)
+                            {
+                                continue;
+                            }
                         }
                         catch (Exception)
                         {
+                            continue;
                         }
 
                         break;
@@ -252,6 +259,7 @@ namespace Rennetia
                         }
                         catch (Exception)
                         {
+                            continue;
                         }
 
                         if (OnOperationProgress != null)
@@ -290,6 +298,7 @@ namespace Rennetia
 
         void Client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            m_DownloadError = e.Error;
             m_DownloadCompleteEvent.Set();
         }
         #endregion

@@ -62,8 +62,13 @@ namespace Rennetia.Tests
         public void ListShowsInstalledAndOfferedPlugins()
         {
             WriteManifest(Path.Combine(m_PluginFolder, "Local"), "Local", "Local.manifest.xml:1");
+            string ListPath = Path.Combine(m_DepotFolder, "components.xml");
+            File.Move(ListPath, ListPath + ".off");
 
             ComponentManager Manager = Create();
+            Assert.Equal(new[] { "Local" }, Manager.Components.Select(Comp => Comp.Name));
+            File.Move(ListPath + ".off", ListPath);
+            Assert.True(Manager.ScanRemote());
 
             Assert.Equal(new[] { "Alpha", "Beta", "Local" }, Manager.Components.Select(Comp => Comp.Name).OrderBy(Name => Name));
             Assert.Equal(new[] { "Local" }, Manager.Components.Where(Comp => Comp.IsInstalled).Select(Comp => Comp.Name));
@@ -112,24 +117,29 @@ namespace Rennetia.Tests
         }
 
         [Fact]
-        public void CreateRefusesAnythingButAFileFolderAndAnHttpDepot()
+        public void CreateRefusesAnythingButAFileFolderAndAnHttpOrHttpsDepot()
         {
+            Assert.NotNull(ComponentManager.Create(new Uri(m_ProgramFolder), new UriBuilder(m_Depot.Url) { Scheme = "https" }.Uri));
             Assert.Null(ComponentManager.Create(new Uri(m_ProgramFolder), new Uri("ftp://127.0.0.1/")));
             Assert.Null(ComponentManager.Create(m_Depot.Url, m_Depot.Url));
         }
 
         [Fact]
-        public void ManifestWithoutNameOrNumericVersionIsRejected()
+        public void ManifestWithoutNameOrNumericVersionOrWithAPathOutsideItsFolderIsRejected()
         {
             XmlDocument Document = new XmlDocument();
             Document.LoadXml("<Manifest><Header/><Files/></Manifest>");
             Assert.Null(ComponentManifest.LoadManifest(Document));
             Document.LoadXml("<Manifest><Header><Name>Alpha</Name></Header><Files><File Path=\"a.dll\" Version=\"beta\"/></Files></Manifest>");
             Assert.Null(ComponentManifest.LoadManifest(Document));
+            Document.LoadXml("<Manifest><Header><Name>Alpha</Name></Header><Files><File Path=\"../Beta/a.dll\" Version=\"1\"/></Files></Manifest>");
+            Assert.Null(ComponentManifest.LoadManifest(Document));
+            Document.LoadXml("<Manifest><Header><Name>Alpha</Name></Header><Files><File Path=\"/a.dll\" Version=\"1\"/></Files></Manifest>");
+            Assert.Null(ComponentManifest.LoadManifest(Document));
         }
 
         [Fact]
-        public void UpdaterMergesQueuedOperationsAndStaysInsideProgramFolder()
+        public void UpdaterMergesQueuedOperationsStaysInsideProgramFolderAndCompletesOnlyWhatItDid()
         {
             string Outside = Path.Combine(m_DepotFolder, "outside.dll");
             File.WriteAllText(Outside, "outside");
@@ -149,12 +159,16 @@ namespace Rennetia.Tests
             Up.QueueKeepOperation(Kept, Manifest);
             Up.QueueDeleteOperation(Outside, Manifest);
             Up.QueueDownloadOperation(Path.Combine(m_DepotFolder, "fetched.dll"), Remote, Manifest);
+            Up.QueueDownloadOperation(Path.Combine(m_PluginFolder, "missing.dll"), new Uri(m_Depot.Url, "Alpha/missing.dll"), Manifest);
+            int Completed = 0;
+            Up.OnCompleteOperation += () => Completed++;
             Run(Up);
 
             Assert.Equal("new from depot", File.ReadAllText(Fetched));
             Assert.Equal("kept", File.ReadAllText(Kept));
             Assert.True(File.Exists(Outside));
             Assert.False(File.Exists(Path.Combine(m_DepotFolder, "fetched.dll")));
+            Assert.Equal(2, Completed);
         }
     }
 }

@@ -14,8 +14,11 @@ namespace Rennetia.Tests
         }
 
         [Fact]
-        public void LoadGivesAProfileTheChildrenItLacks()
+        public void LoadGivesAProfileTheChildrenItLacksAndReplacesAForeignRoot()
         {
+            File.WriteAllText(Settings.SettingsPath, "<Profiles/>");
+            Assert.NotNull(Settings.LoadSettings().SelectSingleNode("Settings"));
+
             File.WriteAllText(Settings.SettingsPath, "<Settings><Profile Name=\"Old\"/></Settings>");
 
             XmlElement Profile = (XmlElement)Settings.LoadSettings().SelectSingleNode("Settings/Profile");
