@@ -51,7 +51,7 @@ namespace Rennetia
 			foreach ( XmlElement ProfileElement in ProfileCollection )
 			{
 				// Sanitize our profile
-				SanitizieProfileForLoad( ProfileElement );
+				SanitizeProfileForLoad( ProfileElement );
 			}
 
 			return SettingsDoc;
@@ -61,7 +61,7 @@ namespace Rennetia
 		/// Sanitize our profile's elements and attributes to load
 		/// </summary>
 		/// <param name="Element"></param>
-		public static void SanitizieProfileForLoad( XmlElement Element )
+		public static void SanitizeProfileForLoad( XmlElement Element )
 		{
 			// Ensure our child elements exists; or create it
 			XmlElement GameElement			= (XmlElement) Element.SelectSingleNode( "Game" );
@@ -150,7 +150,7 @@ namespace Rennetia
 				// are gone until the next load recreates them.
 				foreach ( XmlElement ProfileElement in ProfileList )
 				{
-					SanitizieProfileForSave( ProfileElement );
+					SanitizeProfileForSave( ProfileElement );
 				}
 
 				// Save the file out
@@ -221,7 +221,7 @@ namespace Rennetia
 		/// <summary>
 		/// Sanitize our profile's elements and attributes to save
 		/// </summary>
-		private static void SanitizieProfileForSave( XmlElement Element )
+		private static void SanitizeProfileForSave( XmlElement Element )
 		{
 			// WindowSize reuses the Resolution sanitizer because both hold only X and Y.
 			XmlElementSanitizer[] Sanitizers = {
@@ -301,7 +301,7 @@ namespace Rennetia
 					SettingsElement.AppendChild( ProfileElement );
 
 					// Make sure all our attributes and elements are sane
-					SanitizieProfileForLoad( ProfileElement );
+					SanitizeProfileForLoad( ProfileElement );
 				}
 			}
 

@@ -23,14 +23,14 @@ namespace Rennetia
 
         #region Folder methods
 
-        public static string GetExecuteablePath()
+        public static string GetExecutablePath()
         {
             return Assembly.GetExecutingAssembly().Location;
         }
 
         public static string GetRennetiaFolder()
         {
-            return Path.GetDirectoryName(GetExecuteablePath());
+            return Path.GetDirectoryName(GetExecutablePath());
         }
 
         public static string GetRennetiaPath(string FilePath)
