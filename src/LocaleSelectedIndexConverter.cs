@@ -19,7 +19,7 @@ namespace Rennetia
 		{
 			if ( Value is string )
 			{
-				string SVal		= (string)Value as string;
+				string SVal		= (string)Value;
 				for ( int i = 0 ; i < Locales.Length ; i++ )
 				{
 					// Case-insensitive, so "eu" selects index 3.

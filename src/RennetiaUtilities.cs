@@ -77,18 +77,15 @@ namespace Rennetia
                 return false;
             }
 
-            string AsmFullPath = Path.GetDirectoryName(SubPath);
+            string SubFolder = Path.GetDirectoryName(SubPath);
 
-            DirectoryInfo info = new DirectoryInfo(GetRennetiaFolder());
+            DirectoryInfo RootInfo = new DirectoryInfo(GetRennetiaFolder());
 
-            DirectoryInfo TestInfo = new DirectoryInfo(AsmFullPath);
+            DirectoryInfo TestInfo = new DirectoryInfo(SubFolder);
 
             while (TestInfo.Parent != null)
             {
-                string checkPath = TestInfo.FullName;
-                string rootPath = info.FullName;
-
-                if (checkPath.ToLower() == rootPath.ToLower())
+                if (TestInfo.FullName.ToLower() == RootInfo.FullName.ToLower())
                 {
                     return true;
                 }
