@@ -176,8 +176,8 @@ namespace Rennetia
 
             RemoteComponents = new List<RemoteComponentItem>();
 
-            XmlDocument Component = new XmlDocument();
-            Component.XmlResolver = null;
+            XmlDocument ComponentsDocument = new XmlDocument();
+            ComponentsDocument.XmlResolver = null;
 
             Uri ComponentsUri;
 
@@ -185,7 +185,7 @@ namespace Rennetia
             {
                 try
                 {
-                    Component.Load(ComponentsUri.AbsoluteUri);
+                    ComponentsDocument.Load(ComponentsUri.AbsoluteUri);
                 }
                 catch (Exception)
                 {
@@ -193,9 +193,9 @@ namespace Rennetia
                 }
             }
 
-            if (Component != null)
+            if (ComponentsDocument != null)
             {
-                XmlElement Root = (XmlElement)Component.SelectSingleNode("Components");
+                XmlElement Root = (XmlElement)ComponentsDocument.SelectSingleNode("Components");
 
                 if (Root != null)
                 {
